@@ -8,6 +8,46 @@ namespace Decisions.RabbitMessageQueue {
     [System.Runtime.Serialization.DataContractAttribute(Name="RabbitMessageQueue", Namespace="http://schemas.datacontract.org/2004/07/Decisions.RabbitMessageQueue")]
     public partial class RabbitMessageQueue : DecisionsFramework.ServiceLayer.AbstractFolderEntity {
         
+        private bool AutoDeleteField;
+        
+        private string DeadLetterExchangeField;
+        
+        private string DeadLetterRoutingKeyField;
+        
+        private bool DisabledField;
+        
+        private System.Nullable<int> MaxQueueLengthField;
+        
+        private System.Nullable<int> MessageTTLField;
+        
+        private bool OverrideServerInfoField;
+        
+        private string PasswordField;
+        
+        private int PortNumberField;
+        
+        private bool SetQueueCredentialsField;
+        
+        private bool UseDefaultPortField;
+        
+        private string UserNameField;
+        
+        private string VirtualHostField;
+        
+        private string displayNameField;
+        
+        private bool durableField;
+        
+        private string idField;
+        
+        private string oldqueuenameField;
+        
+        private string oldservernameField;
+        
+        private string queueNameField;
+        
+        private string serverField;
+        
         [System.Runtime.Serialization.DataMemberAttribute()]
         public bool AutoDelete {
             get {

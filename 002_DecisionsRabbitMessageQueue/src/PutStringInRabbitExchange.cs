@@ -5,7 +5,6 @@ using System.Net.Mime;
 using System.Net.NetworkInformation;
 using System.Text;
 using Decisions.RabbitMessageQueue;
-using Decisions.RabbitMQ;
 using DecisionsFramework;
 using DecisionsFramework.Design.ConfigurationStorage.Attributes;
 using DecisionsFramework.Design.Flow;
@@ -198,7 +197,7 @@ namespace Decisions.RabbitMessageQueue
         public ResultData Run(StepStartData data)
         {
             //Get Connection Factory
-            ConnectionFactory connectionFactory = RabbitMQ.RabbitUtils.GetConnectionFactoryForQueueDef(new RabbitMessageQueue() { 
+            ConnectionFactory connectionFactory = RabbitUtils.GetConnectionFactoryForQueueDef(new RabbitMessageQueue() { 
                 OverrideServerInfo = this.OverrideServerInfo, 
                 Server = this.Server, 
                 UseDefaultPort = this.UseDefaultPort, 

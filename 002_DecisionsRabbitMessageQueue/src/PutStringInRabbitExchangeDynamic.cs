@@ -5,7 +5,6 @@ using System.Net.Mime;
 using System.Net.NetworkInformation;
 using System.Text;
 using Decisions.RabbitMessageQueue;
-using Decisions.RabbitMQ;
 using DecisionsFramework;
 using DecisionsFramework.Design.ConfigurationStorage.Attributes;
 using DecisionsFramework.Design.Flow;
@@ -110,9 +109,9 @@ namespace Decisions.RabbitMessageQueue
             // Only a real selection replaces the default; an empty name or the sentinel keeps it.
             if (!string.IsNullOrEmpty(this.queueName) && !this.queueName.Equals(INPUT_EMPTY_QUEUE))
             {
-                def = RabbitMQ.RabbitUtils.GetQueueForName(this.queueName);
+                def = RabbitUtils.GetQueueForName(this.queueName);
             }
-            ConnectionFactory connectionFactory = RabbitMQ.RabbitUtils.GetConnectionFactoryForQueueDef(def);
+            ConnectionFactory connectionFactory = RabbitUtils.GetConnectionFactoryForQueueDef(def);
 
             string[] msgs = data.Data[INPUT_MSG_TEXTS] as string[];
             using (var connection = connectionFactory.CreateConnection())

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using RabbitMQ.Client;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Decisions.RabbitMessageQueue.Tests
+{
+    /// <summary>
+    /// Points the module settings at the broker (RABBITMQ_HOST, localhost by default) before each
+    /// test; stops the queues a test saved and deletes them on the broker after it.
+    /// </summary>
+    public abstract class BrokerTest : IDisposable
+    {
+        protected static readonly string BrokerHost = Environment.GetEnvironmentVariable("RABBITMQ_HOST") ?? "localhost";
+        private List<RabbitMessageQueue> saved = new List<RabbitMessageQueue>();
+
+        protected BrokerTest()
+        {
+            RabbitMQSettings settings = DecisionsFramework.ServiceLayer.ModuleSettingsAccessor<RabbitMQSettings>.Instance;
+            settings.Server = BrokerHost;
+            settings.UseDefaultPort = true;
+            settings.VirtualHost = null;
+            settings.DefaultUserName = null;
+        }
+
+        protected static string UniqueName(string prefix)
+        {
+            return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
+        protected RabbitMessageQueue Save(RabbitMessageQueue definition)
+        {
+            saved.Add(definition);
+            definition.Store();
+            return definition;
+        }
+
+        protected static IModel OpenChannel()
+        {
+            return new ConnectionFactory { HostName = BrokerHost }.CreateConnection().CreateModel();
+        }
+
+        protected static void WaitUntil(Func<bool> condition, string what)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(20), "Timed out waiting until " + what);
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            using (IModel channel = OpenChannel())
+            {
+                foreach (RabbitMessageQueue definition in saved)
+                {
+                    definition.StopQueue();
+                    channel.QueueDelete(definition.QueueName);
+                }
+            }
+        }
+    }
+}
