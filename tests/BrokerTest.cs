@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text;
 using System.Threading;
 using RabbitMQ.Client;
 using Xunit;
@@ -42,6 +43,17 @@ namespace Decisions.RabbitMessageQueue.Tests
         protected static IModel OpenChannel()
         {
             return new ConnectionFactory { HostName = BrokerHost }.CreateConnection().CreateModel();
+        }
+
+        protected static void Publish(string queueName, params string[] texts)
+        {
+            using (IModel channel = OpenChannel())
+            {
+                foreach (string text in texts)
+                {
+                    channel.BasicPublish("", queueName, null, Encoding.UTF8.GetBytes(text));
+                }
+            }
         }
 
         protected static void WaitUntil(Func<bool> condition, string what)

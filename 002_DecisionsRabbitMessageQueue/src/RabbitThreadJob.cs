@@ -147,8 +147,9 @@ namespace Decisions.RabbitMessageQueue
                                 // back through the outer loop; the count starts at
                                 // HIGH_SPEED_BATCH_SIZE and stops only after it drops below 1, so
                                 // up to 101 extra messages run, e.g. 100 down to 0 then one more
-                                // break.
-                                foreach (BasicDeliverEventArgs nextQueueItem in consumer.Queue)
+                                // break. DequeueNoWait returns null once nothing is buffered.
+                                BasicDeliverEventArgs nextQueueItem;
+                                while ((nextQueueItem = consumer.Queue.DequeueNoWait(null)) != null)
                                 {
                                     queueImpl.onThreadActive(this);
                                     ProcessMessage(nextQueueItem.DeliveryTag, nextQueueItem.Body, nextQueueItem.BasicProperties.Headers);
@@ -310,8 +311,8 @@ namespace Decisions.RabbitMessageQueue
                 success = false;
                 LOG.Warn("Exception trying to run flow for Rabbit Message {0} in Thread {1}. {2}", new object[]
                 {
-                    Id,
                     fakeQueueMessage.Id,
+                    Id,
                     ex.ToString()
                 });
             }
@@ -333,9 +334,9 @@ namespace Decisions.RabbitMessageQueue
             if (!string.IsNullOrEmpty(queueImpl.QueueDefinition.DeadLetterRoutingKey)) args.Add("x-dead-letter-routing-key", queueImpl.QueueDefinition.DeadLetterRoutingKey);
             if (queueImpl.QueueDefinition.MessageTTL.HasValue) args.Add("x-message-ttl", queueImpl.QueueDefinition.MessageTTL.Value);
             if (queueImpl.QueueDefinition.MaxQueueLength.HasValue) args.Add("x-max-length", queueImpl.QueueDefinition.MaxQueueLength.Value);
-            // Declare must match the existing queue's durability and arguments, otherwise the
-            // broker rejects it with a channel error that is caught by Run().
-            var declareResult = Model.QueueDeclare(queueImpl.QueueDefinition.QueueName, queueImpl.QueueDefinition.durable, false, false, args);
+            // Declare must match the existing queue's durability, auto-delete and arguments,
+            // otherwise the broker rejects it with a channel error that is caught by Run().
+            var declareResult = Model.QueueDeclare(queueImpl.QueueDefinition.QueueName, queueImpl.QueueDefinition.durable, false, queueImpl.QueueDefinition.AutoDelete, args);
             // Prefetch size 0 means no byte limit; count 1 keeps the broker from delivering more
             // than one unacked message to this channel at a time.
             this.Model.BasicQos(RabbitThreadJob.PREFETCH_SIZE, RabbitThreadJob.PREFETCH_COUNT, false);

@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Text;
+using DecisionsFramework.Data.Messaging;
+using DecisionsFramework.Design.Flow;
+using DecisionsFramework.ServiceLayer.Services.ContextData;
+using RabbitMQ.Client;
+using Xunit;
+
+namespace Decisions.RabbitMessageQueue.Tests
+{
+    public class ListenerTests : BrokerTest
+    {
+        private ConcurrentQueue<FlowStateData> runs = new ConcurrentQueue<FlowStateData>();
+
+        private static string Payload(FlowStateData run)
+        {
+            return Encoding.UTF8.GetString(((MessageQueueMessage)run["Message"]).Payload);
+        }
+
+        /// <summary>
+        /// Registers a flow that records each run, then stores and hands on its registration as the host does.
+        /// </summary>
+        private void RegisterFlow(string queueName, MessageFetchType fetchType, Action<FlowStateData> steps = null)
+        {
+            string flowId = UniqueName("flow");
+            FlowEngine.Register(new Flow(flowId, data => { runs.Enqueue(data); if (steps != null) steps(data); }));
+            MessageQueueFlowRegistration registration = new MessageQueueFlowRegistration { MessageQueueName = queueName, FlowId = flowId, FetchType = fetchType };
+            registration.Store();
+            MessagingService.SyncQueueFlowRegistration(registration);
+        }
+
+        [Fact]
+        public void AutoAckConsumerRunsTheFlowOncePerMessageOfAnAutoDeleteQueue()
+        {
+            string name = UniqueName("auto-ack");
+            Save(new RabbitMessageQueue { QueueName = name, AutoDelete = true });
+            RegisterFlow(name, MessageFetchType.Loop);
+
+            using (IModel channel = OpenChannel())
+            {
+                IBasicProperties props = channel.CreateBasicProperties();
+                props.Headers = new System.Collections.Generic.Dictionary<string, object> { { "origin", "test" } };
+                foreach (string text in new[] { "one", "two", "three" })
+                {
+                    channel.BasicPublish("", name, props, Encoding.UTF8.GetBytes(text));
+                }
+            }
+
+            WaitUntil(() => runs.Count >= 3, "the flow ran for three messages");
+            Assert.Equal(new[] { "one", "two", "three" }, runs.Select(Payload));
+            FlowStateData first = runs.First();
+            DataPair header = Assert.Single((DataPair[])first["Headers"]);
+            Assert.Equal("origin", header.Name);
+            Assert.Equal("test", Encoding.UTF8.GetString((byte[])header.OutputValue));
+            Assert.StartsWith(name + "-RabbitJob-", (string)first["HandlerId"]);
+        }
+
+        [Fact]
+        public void AckLoopAcksEachMessageAndRequeuesOneWhoseFlowFailed()
+        {
+            string name = UniqueName("ack-loop");
+            Save(new RabbitMessageQueue { QueueName = name });
+            int failures = 0;
+            RegisterFlow(name, MessageFetchType.AckLoop, data =>
+            {
+                if (Payload(data) == "fails once" && failures++ == 0) throw new InvalidOperationException("first try fails");
+            });
+
+            Publish(name, "fails once", "fine");
+
+            WaitUntil(() => runs.Count >= 3, "the failed message ran again");
+            Assert.Equal(2, runs.Count(run => Payload(run) == "fails once"));
+            Assert.Equal(1, runs.Count(run => Payload(run) == "fine"));
+            WaitUntil(() => MessagingService.GetQueueByName(name).MessageCount == 0, "both messages were acked");
+        }
+
+        [Fact]
+        public void StoppedQueueRunsNoFlowUntilStartedAgain()
+        {
+            string name = UniqueName("stopped");
+            RabbitMessageQueue definition = Save(new RabbitMessageQueue { QueueName = name });
+            RegisterFlow(name, MessageFetchType.Loop);
+            Publish(name, "before stop");
+            WaitUntil(() => runs.Count == 1, "the flow ran before the stop");
+
+            definition.StopQueue();
+            Publish(name, "after stop");
+            WaitUntil(() => MessagingService.GetQueueByName(name).MessageCount == 1, "the message stayed on the broker");
+            Assert.Single(runs);
+
+            definition.StartQueue();
+            WaitUntil(() => runs.Count == 2, "the flow ran after the start");
+            Assert.Equal("after stop", Payload(runs.Last()));
+        }
+    }
+}
