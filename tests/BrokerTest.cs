@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Text;
 using System.Threading;
+using DecisionsFramework.ServiceLayer;
+using DecisionsFramework.ServiceLayer.Actions.Common;
 using RabbitMQ.Client;
 using Xunit;
 
@@ -33,11 +36,27 @@ namespace Decisions.RabbitMessageQueue.Tests
             return prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
-        protected RabbitMessageQueue Save(RabbitMessageQueue definition)
+        /// <summary>
+        /// The definition's queue is stopped and deleted on the broker after the test.
+        /// </summary>
+        protected RabbitMessageQueue Track(RabbitMessageQueue definition)
         {
             saved.Add(definition);
-            definition.Store();
             return definition;
+        }
+
+        protected RabbitMessageQueue Save(RabbitMessageQueue definition)
+        {
+            Track(definition).Store();
+            return definition;
+        }
+
+        /// <summary>
+        /// Runs the definition's action of that name as the host does for a user who picks it.
+        /// </summary>
+        protected static void RunAction(RabbitMessageQueue definition, string actionName)
+        {
+            ((SimpleAction)definition.GetActions(new SystemUserContext(), null).Single(action => action.Name == actionName)).Run();
         }
 
         protected static IModel OpenChannel()

@@ -77,7 +77,7 @@ namespace Decisions.RabbitMessageQueue.Tests
         }
 
         [Fact]
-        public void StoppedQueueRunsNoFlowUntilStartedAgain()
+        public void QueueStoppedByItsActionRunsNoFlowUntilStartedAgain()
         {
             string name = UniqueName("stopped");
             RabbitMessageQueue definition = Save(new RabbitMessageQueue { QueueName = name });
@@ -85,12 +85,12 @@ namespace Decisions.RabbitMessageQueue.Tests
             Publish(name, "before stop");
             WaitUntil(() => runs.Count == 1, "the flow ran before the stop");
 
-            definition.StopQueue();
+            RunAction(definition, "Stop Queue");
             Publish(name, "after stop");
             WaitUntil(() => MessagingService.GetQueueByName(name).MessageCount == 1, "the message stayed on the broker");
             Assert.Single(runs);
 
-            definition.StartQueue();
+            RunAction(definition, "Start Queue");
             WaitUntil(() => runs.Count == 2, "the flow ran after the start");
             Assert.Equal("after stop", Payload(runs.Last()));
         }
