@@ -5,7 +5,7 @@ using System;
 namespace DecisionsFramework
 {
     /// <summary>
-    /// Writes each entry as one line on the console.
+    /// Writes each entry as one line on the standard error stream.
     /// </summary>
     public class Log
     {
@@ -33,7 +33,7 @@ namespace DecisionsFramework
 
         private void Write(string level, string message, object[] args)
         {
-            Console.WriteLine("{0} [{1}] {2}", level, category, args == null || args.Length == 0 ? message : string.Format(message, args));
+            Console.Error.WriteLine("{0} [{1}] {2}", level, category, args == null || args.Length == 0 ? message : string.Format(message, args));
         }
     }
 
