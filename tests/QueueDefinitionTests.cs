@@ -2,12 +2,15 @@ extern alias Contract001;
 extern alias Contract003;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
+using System.Threading;
 using DecisionsFramework;
 using DecisionsFramework.Data.Messaging;
 using DecisionsFramework.ServiceLayer;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
+using RabbitMQ.Client.Impl;
 using Xunit;
 
 namespace Decisions.RabbitMessageQueue.Tests
@@ -56,9 +59,21 @@ namespace Decisions.RabbitMessageQueue.Tests
             Assert.Same(first, RabbitConnectionManager.GetQueueAndChannel(name).Item2);
 
             first.Close();
-            IModel second = RabbitConnectionManager.GetQueueAndChannel(name).Item2;
-            Assert.NotSame(first, second);
-            Assert.True(second.IsOpen);
+            Assert.False(((ModelBase)first).Session.Connection.IsOpen);
+
+            // Steps asking at once all get the one replacement.
+            IModel[] seconds = new IModel[8];
+            Barrier barrier = new Barrier(seconds.Length);
+            Thread[] threads = Enumerable.Range(0, seconds.Length).Select(i => new Thread(() =>
+            {
+                barrier.SignalAndWait();
+                seconds[i] = RabbitConnectionManager.GetQueueAndChannel(name).Item2;
+            })).ToArray();
+            foreach (Thread thread in threads) thread.Start();
+            foreach (Thread thread in threads) thread.Join();
+            Assert.All(seconds, second => Assert.Same(seconds[0], second));
+            Assert.NotSame(first, seconds[0]);
+            Assert.True(seconds[0].IsOpen);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using RabbitMQ.Client;
 
 namespace Decisions.RabbitMessageQueue
@@ -16,6 +17,7 @@ namespace Decisions.RabbitMessageQueue
         /// Returns null when no queue is defined under queueName. Otherwise returns the definition
         /// together with an open channel that has already declared the queue.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static Tuple<RabbitMessageQueue,IModel> GetQueueAndChannel(string queueName)
         {
             RabbitMessageQueue queue = RabbitUtils.GetQueueForName(queueName);
@@ -40,7 +42,11 @@ namespace Decisions.RabbitMessageQueue
                 if (channel == null)
                 {
                     var factory = RabbitUtils.GetConnectionFactoryForQueueDef(queue);
-                    channel = factory.CreateConnection().CreateModel();
+                    IConnection connection = factory.CreateConnection();
+                    channel = connection.CreateModel();
+                    // The connection closes with its only channel, whether the channel is closed
+                    // later or by a failed declaration below.
+                    connection.AutoClose = true;
                     // Optional queue arguments are added only when set. For example, leaving
                     // MessageTTL null omits x-message-ttl instead of sending a value.
                     Dictionary<string, object> dictArgs = new Dictionary<string, object>();
