@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using DecisionsFramework.Data.Messaging;
 using DecisionsFramework.Design.Flow;
 using DecisionsFramework.ServiceLayer.Services.ContextData;
@@ -74,6 +75,68 @@ namespace Decisions.RabbitMessageQueue.Tests
             Assert.Equal(2, runs.Count(run => Payload(run) == "fails once"));
             Assert.Equal(1, runs.Count(run => Payload(run) == "fine"));
             WaitUntil(() => MessagingService.GetQueueByName(name).MessageCount == 0, "both messages were acked");
+        }
+
+        /// <summary>
+        /// A job run outside the live queue, whose connection a test can close as a broker does.
+        /// </summary>
+        private class OwnJob : RabbitThreadJob
+        {
+            public OwnJob(RabbitMessageQueue definition, MessageQueueFlowRegistration registration) : base(new RabbitMessageQueueImpl(definition), registration)
+            {
+            }
+
+            public IConnection OpenConnection { get { return Connection; } }
+        }
+
+        private MessageQueueFlowRegistration Registration(string queueName, MessageFetchType fetchType, Action<FlowStateData> steps)
+        {
+            string flowId = UniqueName("flow");
+            FlowEngine.Register(new Flow(flowId, data => { runs.Enqueue(data); steps(data); }));
+            return new MessageQueueFlowRegistration { MessageQueueName = queueName, FlowId = flowId, FetchType = fetchType };
+        }
+
+        [Fact]
+        public void AutoAckJobStoppedDuringAFlowPausesUntilStartedAgain()
+        {
+            string name = UniqueName("paused");
+            RabbitMessageQueue definition = Save(new RabbitMessageQueue { QueueName = name });
+            OwnJob job = null;
+            MessageQueueFlowRegistration registration = Registration(name, MessageFetchType.Loop, data => job.Stop());
+            job = new OwnJob(definition, registration);
+            Thread thread = new Thread(job.Run);
+            thread.Start();
+
+            Publish(name, "stops the job", "waits for the start");
+            WaitUntil(() => runs.Count == 1, "the first flow ran");
+            Assert.False(thread.Join(2000));
+            Assert.Single(runs);
+
+            job.Start(registration);
+            WaitUntil(() => runs.Count == 2, "the second flow ran after the start");
+            job.Shutdown();
+            Assert.True(thread.Join(10000));
+        }
+
+        [Fact]
+        public void AckLoopJobWhoseConnectionClosesConnectsAgainOnItsNextRun()
+        {
+            string name = UniqueName("dropped");
+            RabbitMessageQueue definition = Save(new RabbitMessageQueue { QueueName = name });
+            OwnJob job = null;
+            job = new OwnJob(definition, Registration(name, MessageFetchType.AckLoop, data => job.Shutdown()));
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                WaitUntil(() => job.OpenConnection != null, "the job connected");
+                job.OpenConnection.Close();
+            });
+
+            job.Run();
+            Assert.Null(job.OpenConnection);
+
+            Publish(name, "after the drop");
+            job.Run();
+            Assert.Equal("after the drop", Payload(Assert.Single(runs)));
         }
 
         [Fact]

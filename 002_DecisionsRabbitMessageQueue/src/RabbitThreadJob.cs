@@ -78,6 +78,7 @@ namespace Decisions.RabbitMessageQueue
                         catch (Exception ex)
                         {
                             LOG.Error(ex, "Attempting to restart consumer already in process: ");
+                            throw;
                         }
                     }
 
@@ -134,11 +135,11 @@ namespace Decisions.RabbitMessageQueue
                                 ProcessMessage(result.DeliveryTag, result.Body, result.BasicProperties.Headers);
                                 queueImpl.onThreadInactive(this);
 
-                                // Stop() may have been called during the flow; leave the drain so
+                                // Stop() may have been called during the flow; skip the drain so
                                 // the paused branch takes over.
                                 if (!isProcessing)
                                 {
-                                    break;
+                                    continue;
                                 }
 
                                 //loop for high speed processing
@@ -179,7 +180,7 @@ namespace Decisions.RabbitMessageQueue
                         if (this.Connection != null)
                         {
                             LOG.Warn("Closing Connection so it can be restarted.");
-                            Connection.Close(5);
+                            Connection.Abort(5);
                             Connection = null;
                         }
                     }
@@ -191,9 +192,9 @@ namespace Decisions.RabbitMessageQueue
                 catch (OperationInterruptedException ex)
                 {
                     LOG.Error(ex, "Consumer was removed or closed - CANCEL CONSUMER");
-                    // Connection is closed without a guard here, unlike the other handlers, so a
-                    // close failure escapes this catch; the finally block still runs.
-                    Connection.Close(5);
+                    // Abort does not throw when the broker already closed the connection, so
+                    // Connection is always nulled and the next Run() reconnects.
+                    Connection.Abort(5);
                     Connection = null;
                     // Back off before the job is restarted so a dropped broker is not hammered
                     // with reconnects.
