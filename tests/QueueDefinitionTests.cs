@@ -121,6 +121,11 @@ namespace Decisions.RabbitMessageQueue.Tests
             var legacy = (Contract003::Decisions.RabbitMessageQueue.RabbitMessageQueue)new DataContractSerializer(typeof(Contract003::Decisions.RabbitMessageQueue.RabbitMessageQueue)).ReadObject(xml);
             Assert.Equal(new object[] { "contract-queue", "broker-host", true, false, 5999 },
                 new object[] { legacy.queueName, legacy.server, legacy.durable, legacy.UseDefaultPort, legacy.PortNumber });
+
+            xml.Position = 0;
+            var older = (Contract001::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)new DataContractSerializer(typeof(Contract001::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)).ReadObject(xml);
+            Assert.Equal(new object[] { "contract-queue", "broker-host", true, false, 5999 },
+                new object[] { older.queueName, older.server, older.durable, older.UseDefaultPort, older.PortNumber });
         }
     }
 }

@@ -1,4 +1,4 @@
-namespace Decisions.RabbitMessageQueue {
+namespace Decisions.RabbitMessageQueue.RMQ {
     using System.Runtime.Serialization;
 
 
