@@ -501,12 +501,12 @@ namespace Decisions.RabbitMessageQueue
             List<ValidationIssue> issues = new List<ValidationIssue>();
 
             if (string.IsNullOrEmpty(this.QueueName))
-                issues.Add(new ValidationIssue(this, "Queue name must be supplied", "", BreakLevel.NoErrorsOrWarnings));
+                issues.Add(new ValidationIssue(this, "Queue name must be supplied", "", BreakLevel.Fatal));
 
             if (OverrideServerInfo)
             {
                 if (string.IsNullOrEmpty(this.Server))
-                    issues.Add(new ValidationIssue(this, "Server must be supplied if overridden", "", BreakLevel.NoErrorsOrWarnings));
+                    issues.Add(new ValidationIssue(this, "Server must be supplied if overridden", "", BreakLevel.Fatal));
             }
 
 

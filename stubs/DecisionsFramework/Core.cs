@@ -49,7 +49,8 @@ namespace DecisionsFramework
 
     public enum BreakLevel
     {
-        NoErrorsOrWarnings
+        NoErrorsOrWarnings,
+        Fatal
     }
 
     public class ValidationIssue
