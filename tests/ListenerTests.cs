@@ -104,7 +104,7 @@ namespace Decisions.RabbitMessageQueue.Tests
             OwnJob job = null;
             MessageQueueFlowRegistration registration = Registration(name, MessageFetchType.Loop, data => job.Stop());
             job = new OwnJob(definition, registration);
-            Thread thread = new Thread(job.Run);
+            Thread thread = new Thread(job.Run) { IsBackground = true };
             thread.Start();
 
             Publish(name, "stops the job", "waits for the start");
