@@ -59,7 +59,7 @@ namespace Decisions.RabbitMessageQueue.Tests
             Assert.Same(first, RabbitConnectionManager.GetQueueAndChannel(name).Item2);
 
             first.Close();
-            Assert.False(((ModelBase)first).Session.Connection.IsOpen);
+            WaitUntil(() => !((ModelBase)first).Session.Connection.IsOpen, "the closed channel's connection closed");
 
             // Steps asking at once all get the one replacement.
             IModel[] seconds = new IModel[8];
