@@ -21,13 +21,21 @@ namespace Decisions.RabbitMessageQueue.Tests
         }
 
         /// <summary>
+        /// Registers a flow that records each run and returns a registration of it.
+        /// </summary>
+        private MessageQueueFlowRegistration Registration(string queueName, MessageFetchType fetchType, Action<FlowStateData> steps)
+        {
+            string flowId = UniqueName("flow");
+            FlowEngine.Register(new Flow(flowId, data => { runs.Enqueue(data); if (steps != null) steps(data); }));
+            return new MessageQueueFlowRegistration { MessageQueueName = queueName, FlowId = flowId, FetchType = fetchType };
+        }
+
+        /// <summary>
         /// Registers a flow that records each run, then stores and hands on its registration as the host does.
         /// </summary>
         private void RegisterFlow(string queueName, MessageFetchType fetchType, Action<FlowStateData> steps = null)
         {
-            string flowId = UniqueName("flow");
-            FlowEngine.Register(new Flow(flowId, data => { runs.Enqueue(data); if (steps != null) steps(data); }));
-            MessageQueueFlowRegistration registration = new MessageQueueFlowRegistration { MessageQueueName = queueName, FlowId = flowId, FetchType = fetchType };
+            MessageQueueFlowRegistration registration = Registration(queueName, fetchType, steps);
             registration.Store();
             MessagingService.SyncQueueFlowRegistration(registration);
         }
@@ -87,13 +95,6 @@ namespace Decisions.RabbitMessageQueue.Tests
             }
 
             public IConnection OpenConnection { get { return Connection; } }
-        }
-
-        private MessageQueueFlowRegistration Registration(string queueName, MessageFetchType fetchType, Action<FlowStateData> steps)
-        {
-            string flowId = UniqueName("flow");
-            FlowEngine.Register(new Flow(flowId, data => { runs.Enqueue(data); steps(data); }));
-            return new MessageQueueFlowRegistration { MessageQueueName = queueName, FlowId = flowId, FetchType = fetchType };
         }
 
         [Fact]
