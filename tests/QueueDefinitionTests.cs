@@ -1,5 +1,5 @@
-extern alias Contract001;
-extern alias Contract003;
+extern alias Contract;
+extern alias LegacyContract;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -112,18 +112,18 @@ namespace Decisions.RabbitMessageQueue.Tests
             new DataContractSerializer(typeof(RabbitMessageQueue)).WriteObject(xml, definition);
 
             xml.Position = 0;
-            var current = (Contract001::Decisions.RabbitMessageQueue.RabbitMessageQueue)new DataContractSerializer(typeof(Contract001::Decisions.RabbitMessageQueue.RabbitMessageQueue)).ReadObject(xml);
+            var current = (Contract::Decisions.RabbitMessageQueue.RabbitMessageQueue)new DataContractSerializer(typeof(Contract::Decisions.RabbitMessageQueue.RabbitMessageQueue)).ReadObject(xml);
             Assert.Equal(new object[] { "id-1", "Contract Queue", "contract-queue", "contract-queue", "broker-host", "broker-host", true, true, true, false, 5999, "vhost", true, "user", "secret", true, "dlx", "dlk", 1000, 5 },
                 new object[] { current.id, current.displayName, current.queueName, current.oldqueuename, current.server, current.oldservername, current.durable, current.AutoDelete, current.OverrideServerInfo, current.UseDefaultPort,
                     current.PortNumber, current.VirtualHost, current.SetQueueCredentials, current.UserName, current.Password, current.Disabled, current.DeadLetterExchange, current.DeadLetterRoutingKey, current.MessageTTL, current.MaxQueueLength });
 
             xml.Position = 0;
-            var legacy = (Contract003::Decisions.RabbitMessageQueue.RabbitMessageQueue)new DataContractSerializer(typeof(Contract003::Decisions.RabbitMessageQueue.RabbitMessageQueue)).ReadObject(xml);
+            var legacy = (LegacyContract::Decisions.RabbitMessageQueue.RabbitMessageQueue)new DataContractSerializer(typeof(LegacyContract::Decisions.RabbitMessageQueue.RabbitMessageQueue)).ReadObject(xml);
             Assert.Equal(new object[] { "contract-queue", "broker-host", true, false, 5999 },
                 new object[] { legacy.queueName, legacy.server, legacy.durable, legacy.UseDefaultPort, legacy.PortNumber });
 
             xml.Position = 0;
-            var older = (Contract001::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)new DataContractSerializer(typeof(Contract001::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)).ReadObject(xml);
+            var older = (Contract::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)new DataContractSerializer(typeof(Contract::Decisions.RabbitMessageQueue.RMQ.RabbitMessageQueue)).ReadObject(xml);
             Assert.Equal(new object[] { "contract-queue", "broker-host", true, false, 5999 },
                 new object[] { older.queueName, older.server, older.durable, older.UseDefaultPort, older.PortNumber });
         }
