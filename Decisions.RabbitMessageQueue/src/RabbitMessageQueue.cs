@@ -453,8 +453,7 @@ namespace Decisions.RabbitMessageQueue
             var q = MessagingService.GetQueueByName(GetFullQueueName());
             if (q != null)
             {
-                var count = q.MessageCount;
-                retVal = string.Format("{0} has {1} messages.", GetFullQueueName(), count);
+                retVal = string.Format("{0} has {1} messages.", GetFullQueueName(), q.MessageCount);
             }
             else
             {

@@ -329,7 +329,6 @@ namespace Decisions.RabbitMessageQueue
         {
             this.Connection = factory.CreateConnection();
             this.Model = Connection.CreateModel();
-            QueueingBasicConsumer result;
             Dictionary<string, object> args = new Dictionary<string, object>();
             if (!string.IsNullOrEmpty(queueImpl.QueueDefinition.DeadLetterExchange)) args.Add("x-dead-letter-exchange", queueImpl.QueueDefinition.DeadLetterExchange);
             if (!string.IsNullOrEmpty(queueImpl.QueueDefinition.DeadLetterRoutingKey)) args.Add("x-dead-letter-routing-key", queueImpl.QueueDefinition.DeadLetterRoutingKey);
@@ -337,7 +336,7 @@ namespace Decisions.RabbitMessageQueue
             if (queueImpl.QueueDefinition.MaxQueueLength.HasValue) args.Add("x-max-length", queueImpl.QueueDefinition.MaxQueueLength.Value);
             // Declare must match the existing queue's durability, auto-delete and arguments,
             // otherwise the broker rejects it with a channel error that is caught by Run().
-            var declareResult = Model.QueueDeclare(queueImpl.QueueDefinition.QueueName, queueImpl.QueueDefinition.durable, false, queueImpl.QueueDefinition.AutoDelete, args);
+            Model.QueueDeclare(queueImpl.QueueDefinition.QueueName, queueImpl.QueueDefinition.durable, false, queueImpl.QueueDefinition.AutoDelete, args);
             // Prefetch size 0 means no byte limit; count 1 keeps the broker from delivering more
             // than one unacked message to this channel at a time.
             this.Model.BasicQos(RabbitThreadJob.PREFETCH_SIZE, RabbitThreadJob.PREFETCH_COUNT, false);
@@ -347,8 +346,7 @@ namespace Decisions.RabbitMessageQueue
                 // unaffected.
                 this.Model.ConfirmSelect();
             }
-            result = new QueueingBasicConsumer(this.Model);
-            return result;
+            return new QueueingBasicConsumer(this.Model);
         }
 
         /// <summary>

@@ -23,11 +23,7 @@ namespace Decisions.RabbitMessageQueue
         {
             RabbitMQSettings config = ModuleSettingsAccessor<RabbitMQSettings>.Instance;
 
-            RabbitMessageQueue queue = config.Queues.FirstOrDefault(x => x.GetFullQueueName() == queueName);
-
-            if (queue != null)
-                return queue;
-            return null;
+            return config.Queues.FirstOrDefault(x => x.GetFullQueueName() == queueName);
         }
 
         /// <summary>
